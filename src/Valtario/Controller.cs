@@ -105,7 +105,7 @@ namespace Valtario
            
         }
 
-        private void device_OnKPacketArrival(object sender, ref  CaptureEventArgs e, ref IpPacket pktip, ref TcpPacket pkttcp, ref string sid)
+        private void device_OnKPacketArrival(object sender, ref  CaptureEventArgs e, ref IPPacket pktip, ref TcpPacket pkttcp, ref string sid)
         {
             mBCount++;
             HttpStream si;

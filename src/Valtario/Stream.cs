@@ -1,0 +1,65 @@
+using System.IO;
+using PacketDotNet;
+using SharpPcap;
+
+namespace Valtario
+{
+    public abstract class Stream
+    {
+        protected LivePcapDevice mDev;
+        protected string mSid;
+        protected int mServerPort;
+        protected uint mNextSeq, mNextAck, mNextSeq2, mNextAck2;
+        protected bool mLastPkt, mIsOpen, mIgnore;
+        protected int mPktCount;
+        protected FileStream mFile;
+
+        public Stream(ref LivePcapDevice dev, string sid)
+        {
+            mDev = dev;
+            mSid = sid;
+            mDev.OnKPacketArrival += new KPacketArrivalEventHandler(dev_OnKPacketArrival);
+        }
+
+        private void dev_OnKPacketArrival(object sender, ref CaptureEventArgs e, ref IPPacket pktip, ref TcpPacket pkttcp, ref string sid)
+        {
+            if (sid != mSid || mIgnore)
+                return;
+            mPktCount++;
+            if (pkttcp.SourcePort == mServerPort)
+                HandleServer(ref pkttcp);
+            else
+                HandleBrowser(ref pkttcp);
+        }
+
+        protected abstract void HandleServer(ref TcpPacket pkt);
+
+        protected abstract void HandleBrowser(ref TcpPacket pkt);
+
+        protected void SetSeqAck(ref TcpPacket pkt)
+        {
+            mNextSeq = pkt.AcknowledgmentNumber;
+            mNextAck = (uint)(pkt.SequenceNumber + pkt.PayloadData.Length);
+            mNextAck2 = mNextSeq;
+            mNextSeq2 = mNextAck;
+            mLastPkt = true;
+        }
+
+        protected void OpenFile(string path)
+        {
+            // A buffer of one byte writes each packet through, so the file grows as it is captured.
+            mFile = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite, 1);
+            mIsOpen = true;
+        }
+
+        public void KillStream()
+        {
+            mDev.OnKPacketArrival -= new KPacketArrivalEventHandler(dev_OnKPacketArrival);
+            if (mIsOpen)
+            {
+                mFile.Close();
+                mIsOpen = false;
+            }
+        }
+    }
+}

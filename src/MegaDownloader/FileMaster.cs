@@ -20,7 +20,8 @@ namespace MegaDownloader
         
         public FileMaster()
         {
-            mFolder = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\MegaVideoDownloader\\";
+            mFolder = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + Path.DirectorySeparatorChar + "MegaVideoDownloader" + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(mFolder);
             mHt = new Hashtable();
             mWatcher = new FileSystemWatcher(mFolder,"*_tmp.flv");            
             mWatcher.Created += new System.IO.FileSystemEventHandler(mWatcher_Created);
@@ -160,7 +161,7 @@ namespace MegaDownloader
 
         public string GetFileNameExt(string FileName,NamePart np)
         {
-            int pos = FileName.LastIndexOf('\\') + 1;
+            int pos = FileName.LastIndexOf(Path.DirectorySeparatorChar) + 1;
             string name = FileName.Substring(pos, FileName.Length - pos - 4);
             string ext = FileName.Substring(FileName.Length - 4);
             string ret = "";

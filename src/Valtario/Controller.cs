@@ -59,6 +59,7 @@ namespace Valtario
             tmr.AutoReset = true;
             tmr.Interval = 60000; // 60 sec
             tmr.Elapsed += new System.Timers.ElapsedEventHandler(On_tmr);
+            tmr.Start();
             device.Capture();
             device.Close();
         }
@@ -126,7 +127,14 @@ namespace Valtario
             }
             else if (pkttcp.SourcePort == 1935 || pkttcp.DestinationPort == 1935)
             {
-                
+                if (ht.ContainsKey(sid) == false)
+                {
+                    ht.Add(sid, new RtmpStream(ref device, sid));
+                    hts.Add(sid, System.DateTime.Now);
+                    Console.WriteLine("Adding Rtmp Stream " + sid);
+                }
+                else
+                    hts[sid] = System.DateTime.Now;
             }
         }
 

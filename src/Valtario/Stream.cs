@@ -47,8 +47,7 @@ namespace Valtario
 
         protected void OpenFile(string path)
         {
-            // A buffer of one byte writes each packet through, so the file grows as it is captured.
-            mFile = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite, 1);
+            mFile = new WriteThroughFile(path);
             mIsOpen = true;
         }
 
@@ -59,6 +58,22 @@ namespace Valtario
             {
                 mFile.Close();
                 mIsOpen = false;
+            }
+        }
+
+        // Mono's FileStream keeps small writes back even with a one-byte buffer; this one flushes
+        // each write, so the file grows as the packets are captured.
+        private class WriteThroughFile : FileStream
+        {
+            public WriteThroughFile(string path)
+                : base(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite, 1)
+            {
+            }
+
+            public override void Write(byte[] array, int offset, int count)
+            {
+                base.Write(array, offset, count);
+                Flush();
             }
         }
     }

@@ -101,12 +101,14 @@ namespace MegaDownloader.Tests
         }
 
         // Repeats a download until the program has saved it whole, and returns the saved file.
+        // The last five bytes come in a segment of their own: they too must reach the file at once.
         string Save(string type, int bodyBytesWithHead)
         {
             string file = null;
+            var rest = Video.Skip(bodyBytesWithHead).Take(Video.Length - bodyBytesWithHead - 5).ToArray();
             Assert.True(WaitUntil(30, () =>
             {
-                int port = Exchange(new[] { Get }, Head(type, bodyBytesWithHead), Video.Skip(bodyBytesWithHead).ToArray());
+                int port = Exchange(new[] { Get }, Head(type, bodyBytesWithHead), rest, Video.Skip(Video.Length - 5).ToArray());
                 file = Path.Combine(Folder, "127.0.0.1_" + port + "_127.0.0.1_80_tmp.flv");
                 return WaitUntil(3, () => File.Exists(file) && new FileInfo(file).Length >= Video.Length);
             }), Output);

@@ -41,13 +41,15 @@ namespace Valtario
             // An mNextSeq of zero means no video response has been matched on this stream yet.
             if (mNextSeq != 0) // not the first time we get data
             {
+                var inOrder = false;
                 if (!mLastPkt) // if we got ACK for the http response
                 {
-                    // Only a segment carrying the expected numbers advances the tracking. The
-                    // write below does not depend on this match.
+                    // Only a segment carrying the expected numbers advances the tracking and is
+                    // written below, so a retransmitted or early segment is left out.
                     if (mNextSeq == pkt.SequenceNumber && mNextAck == pkt.AcknowledgmentNumber)
                     {
                         SetSeqAck(ref pkt);
+                        inOrder = true;
                     }
                 }
                 else // if we got ACK for the http request
@@ -55,9 +57,10 @@ namespace Valtario
                     if (mNextSeq2 == pkt.SequenceNumber && mNextAck2 == pkt.AcknowledgmentNumber)
                     {
                         SetSeqAck(ref pkt);
+                        inOrder = true;
                     }
                 }
-                if (mIsOpen) // if we have an opened file
+                if (mIsOpen && inOrder) // if we have an opened file
                 {
                     mFile.Write(pkt.PayloadData, 0, pkt.PayloadData.Length);
                 }
@@ -92,20 +95,29 @@ namespace Valtario
                     // wrapping as uint. Sequence 1000 with 1460 bytes gives 2460.
                     mNextAck = (uint)(pkt.SequenceNumber + pkt.PayloadData.Length);
                     mLastPkt = true;
+                    mNextSeq2 = mNextAck; // the next server segment follows this one
+                    mNextAck2 = mNextSeq;
                     OpenFile(mFm.GetPath() + mSid + "_tmp.flv");
                     if (mDemo)  mDemoTimer.Enabled = true;
+                    var pos = curStr.IndexOf("FLV", StringComparison.Ordinal);
+                    if (mIsOpen && pos >= 0)
+                    {
+                        mFile.Write(pkt.PayloadData, pos, pkt.PayloadData.Length - pos);
+                    }
                 }
                 else if (curStr.Contains("Content-Type: video/flv")) // we have a download link, http response is in more then 1 packets
                 { // we got the FLV header also, so we start saving from there
                     mNextSeq = pkt.AcknowledgmentNumber;
                     mNextAck = (uint)(pkt.SequenceNumber + pkt.PayloadData.Length);
                     mLastPkt = true;
+                    mNextSeq2 = mNextAck;
+                    mNextAck2 = mNextSeq;
                     OpenFile(mFm.GetPath() + mSid + "_tmp.flv");
                     if (mDemo)  mDemoTimer.Enabled = true;
                     // Writing from this offset leaves out the HTTP headers that come before the
-                    // video data in this packet.
+                    // video data in this packet; a packet of headers alone writes nothing.
                     var pos = curStr.IndexOf("FLV", StringComparison.Ordinal);
-                    if (mIsOpen)
+                    if (mIsOpen && pos >= 0)
                     {
                         mFile.Write(pkt.PayloadData, pos, pkt.PayloadData.Length - pos);
                     }

@@ -122,13 +122,41 @@ namespace MegaDownloader.Tests
             string file = Save("video/x-flv", 0);
             Assert.Equal(Video, File.ReadAllBytes(file));
             Assert.True(WaitUntil(30, () => Output.Contains("Saving video " + Path.GetFileName(file))), Output);
+            Assert.Equal(Video, File.ReadAllBytes(Save("video/x-flv", 100)));
             Assert.Equal(Video, File.ReadAllBytes(Save("video/flv", 100)));
+            Assert.Equal(Video, File.ReadAllBytes(Save("video/flv", 0)));
 
             Exchange(new[] { Get }, Head("text/html", 0), Video);
             // More than ten packets without a request: the stream is ignored from then on.
             Exchange(Enumerable.Repeat("POST / HTTP/1.1\r\n", 12).Concat(new[] { Get }).ToArray(), Head("video/x-flv", 0), Video);
             Save("video/x-flv", 0); // the program has handled every packet before it
-            Assert.Equal(3, Directory.GetFiles(Folder).Length);
+            Assert.Equal(5, Directory.GetFiles(Folder).Length);
+
+            // A server segment that comes twice, as a retransmission does, is saved once.
+            using (var raw = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Tcp))
+            {
+                byte[] get = Encoding.ASCII.GetBytes(Get), head = Head("video/x-flv", 0);
+                uint seq = 1000 + (uint)head.Length, ack = 1 + (uint)get.Length;
+                Segment(raw, 20480, 80, 1, 1, get);
+                Segment(raw, 80, 20480, 1000, ack, head);
+                Segment(raw, 80, 20480, seq, ack, Video.Take(2500).ToArray());
+                Segment(raw, 80, 20480, seq, ack, Video.Take(2500).ToArray());
+                Segment(raw, 80, 20480, seq + 2500, ack, Video.Skip(2500).ToArray());
+            }
+            string resent = Path.Combine(Folder, "127.0.0.1_20480_127.0.0.1_80_tmp.flv");
+            WaitUntil(10, () => File.Exists(resent) && new FileInfo(resent).Length >= Video.Length);
+            Assert.Equal(Video, File.ReadAllBytes(resent));
+        }
+
+        // Sends one TCP segment (ACK and PSH set) from port to port on 127.0.0.1 through a raw socket.
+        static void Segment(Socket raw, int from, int to, uint seq, uint ack, byte[] data)
+        {
+            var header = new byte[] { (byte)(from >> 8), (byte)from, (byte)(to >> 8), (byte)to }
+                .Concat(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)seq)))
+                .Concat(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int)ack)))
+                .Concat(new byte[] { 0x50, 0x18, 0xff, 0xff, 0, 0, 0, 0 });
+            raw.SendTo(header.Concat(data).ToArray(), new IPEndPoint(IPAddress.Loopback, 0));
+            Thread.Sleep(20);
         }
 
         [Fact]

@@ -19,11 +19,13 @@ namespace Valtario
             string asd;
             if (mNextSeq!=0)
             {
+                bool inOrder = false;
                 if (mLastPkt == false)
                 {
                     if (mNextSeq == pkt.SequenceNumber && mNextAck == pkt.AcknowledgmentNumber)
                     {
                         SetSeqAck(ref pkt);
+                        inOrder = true;
                     }
                 }
                 else
@@ -31,9 +33,10 @@ namespace Valtario
                     if (mNextSeq2 == pkt.SequenceNumber && mNextAck2 == pkt.AcknowledgmentNumber)
                     {
                         SetSeqAck(ref pkt);
+                        inOrder = true;
                     }
                 }
-                if (mIsOpen)
+                if (mIsOpen && inOrder)
                 {
                     mFile.Write(pkt.PayloadData, 0, pkt.PayloadData.Length);
                    

@@ -14,6 +14,7 @@ namespace MegaDownloader
                 rk=Registry.CurrentUser.CreateSubKey(rkey);
             }
             rk.SetValue(key, val);
+            rk.Close();
         }
 
         public static string GetKey(string key)
@@ -29,6 +30,7 @@ namespace MegaDownloader
             {
                 r = val.ToString();
             }
+            rk.Close();
             return r;
         }
 

@@ -88,30 +88,11 @@ namespace Valtario
                 }
 
                 var curStr = Encoding.ASCII.GetString(pkt.PayloadData);
-                if (curStr.Contains("Content-Type: video/x-flv")) // simple http reponse we have a download link
+                // Either video type gives a download link; when the FLV header comes with the
+                // response headers, saving starts from there.
+                if (curStr.Contains("Content-Type: video/x-flv") || curStr.Contains("Content-Type: video/flv"))
                 {
-                    mNextSeq = pkt.AcknowledgmentNumber;
-                    // The expected ack is this segment's sequence plus its payload length,
-                    // wrapping as uint. Sequence 1000 with 1460 bytes gives 2460.
-                    mNextAck = (uint)(pkt.SequenceNumber + pkt.PayloadData.Length);
-                    mLastPkt = true;
-                    mNextSeq2 = mNextAck; // the next server segment follows this one
-                    mNextAck2 = mNextSeq;
-                    OpenFile(mFm.GetPath() + mSid + "_tmp.flv");
-                    if (mDemo)  mDemoTimer.Enabled = true;
-                    var pos = curStr.IndexOf("FLV", StringComparison.Ordinal);
-                    if (mIsOpen && pos >= 0)
-                    {
-                        mFile.Write(pkt.PayloadData, pos, pkt.PayloadData.Length - pos);
-                    }
-                }
-                else if (curStr.Contains("Content-Type: video/flv")) // we have a download link, http response is in more then 1 packets
-                { // we got the FLV header also, so we start saving from there
-                    mNextSeq = pkt.AcknowledgmentNumber;
-                    mNextAck = (uint)(pkt.SequenceNumber + pkt.PayloadData.Length);
-                    mLastPkt = true;
-                    mNextSeq2 = mNextAck;
-                    mNextAck2 = mNextSeq;
+                    SetSeqAck(ref pkt);
                     OpenFile(mFm.GetPath() + mSid + "_tmp.flv");
                     if (mDemo)  mDemoTimer.Enabled = true;
                     // Writing from this offset leaves out the HTTP headers that come before the

@@ -36,6 +36,9 @@ namespace Valtario
 
         protected abstract void HandleBrowser(ref TcpPacket pkt);
 
+        // Sets the numbers that the browser's ACK of this server segment, and the server segment
+        // that follows it, must carry. The expected ack is this segment's sequence plus its payload
+        // length, wrapping as uint. Sequence 1000 with 1460 bytes gives 2460.
         protected void SetSeqAck(ref TcpPacket pkt)
         {
             mNextSeq = pkt.AcknowledgmentNumber;

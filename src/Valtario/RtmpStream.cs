@@ -16,7 +16,7 @@ namespace Valtario
 
         protected override void HandleServer(ref TcpPacket pkt)
         {
-            string asd;
+            string curStr;
             if (mNextSeq!=0)
             {
                 bool inOrder = false;
@@ -56,8 +56,8 @@ namespace Valtario
                     }
                     else
                     {
-                        asd = System.Text.Encoding.ASCII.GetString(pkt.PayloadData);
-                        if (asd.IndexOf("onMetaData") >= 0)
+                        curStr = System.Text.Encoding.ASCII.GetString(pkt.PayloadData);
+                        if (curStr.IndexOf("onMetaData") >= 0)
                         {
                             mNextSeq = pkt.AcknowledgmentNumber;
                             mNextAck = (UInt32)(pkt.SequenceNumber + pkt.PayloadData.Length);

@@ -67,14 +67,13 @@ namespace Valtario
         private void On_tmr(object sender, System.Timers.ElapsedEventArgs e)
         {
             DateTime pkttime=new DateTime();
-            DateTime nowtime = System.DateTime.Now.AddSeconds(-180);
+            DateTime cutoff = System.DateTime.Now.AddSeconds(-180);
             ArrayList del = new ArrayList();
             Stream s;
             foreach (string sid in hts.Keys)
             {
                 pkttime = (DateTime)hts[sid];
-                int i = System.DateTime.Compare(pkttime, nowtime);
-                if (i < 0)
+                if (System.DateTime.Compare(pkttime, cutoff) < 0)
                 {
                     del.Add(sid);
                     

@@ -16,7 +16,7 @@ namespace Valtario
         Hashtable ht; // Contains Sid and all Streams corresponding to it
         Hashtable hts; // Contains Sid and each stream's last packet received time
         System.Timers.Timer tmr;
-        double mBCount = 0;
+        double mPktCount = 0;
         public Controller()
         {
 
@@ -51,8 +51,7 @@ namespace Valtario
 
             int readTimeoutMilliseconds = 2000;
             device.Open(DeviceMode.Normal, readTimeoutMilliseconds);
-            string filter = "ip and tcp";
-            device.Filter = filter;
+            device.Filter = "ip and tcp";
             ht = new Hashtable();
             hts = new Hashtable();
             tmr = new System.Timers.Timer();
@@ -107,14 +106,12 @@ namespace Valtario
 
         private void device_OnKPacketArrival(object sender, ref  CaptureEventArgs e, ref IPPacket pktip, ref TcpPacket pkttcp, ref string sid)
         {
-            mBCount++;
-            HttpStream si;
+            mPktCount++;
             if (pkttcp.SourcePort == 80 || pkttcp.DestinationPort == 80)
             {
                 if (ht.ContainsKey(sid) == false)
                 {
-                    si = new HttpStream(ref device, sid);
-                    ht.Add(sid, si);
+                    ht.Add(sid, new HttpStream(ref device, sid));
                     hts.Add(sid, System.DateTime.Now);
                     
                     Console.WriteLine("Adding Http Stream " +sid);

@@ -82,7 +82,6 @@ namespace MegaDownloader
         public void PageButtons(int StartPage, out int one, out int two, out int three, 
                                 out int four, out int five, out int pnext)
         {
-           int one0=0,two0=0,three0=0,four0=0,five0=0,pnext0=0;
              if (StartPage == 1)
                 LoadFilesList();
             double d = mFilesList.Length;
@@ -90,42 +89,34 @@ namespace MegaDownloader
             max = Math.Ceiling(max);
             int x = StartPage + 5;
             if (max >= x)
-                pnext0 = x;
+                pnext = x;
             else
-                pnext0 = 0;
+                pnext = 0;
             x = StartPage + 4;
             if (max >= x)
-                five0 = x;
+                five = x;
             else
-                five0 = 0;
+                five = 0;
             x = StartPage + 3;
             if (max >= x)
-                four0 = x;
+                four = x;
             else
-                four0 = 0;
+                four = 0;
             x = StartPage + 2;
             if (max >= x)
-                three0 = x;
+                three = x;
             else
-                three0 = 0;
+                three = 0;
             x = StartPage + 1;
             if (max >= x)
-                two0 = x;
+                two = x;
             else
-                two0 = 0;
+                two = 0;
             x = StartPage + 0;
             if (max >= x)
-                one0 = x;
+                one = x;
             else
-                one0 = 0;
-
-
-            pnext = pnext0;
-            five = five0;
-            four = four0;
-            three = three0;
-            two = two0;
-            one = one0;
+                one = 0;
         }
 
         public string GetPath()
@@ -136,7 +127,6 @@ namespace MegaDownloader
         public string[] GetVideoList(int PageNumber)
         {
            
-            string[] fret = new string[0];
             // create list of last 9 files in memory
 
             int Ed, St;
@@ -152,7 +142,7 @@ namespace MegaDownloader
             }
             int cnt = Ed - St + 1;
             Console.WriteLine("Page=" + PageNumber.ToString() + " ST=" + St.ToString() + " ED=" + Ed.ToString() + " Len=" + cnt.ToString());
-            fret = new string[cnt];
+            string[] fret = new string[cnt];
             Array.Copy(mFilesList, St, fret, 0, cnt);
             return fret;
         }
